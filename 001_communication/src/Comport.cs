@@ -1062,7 +1062,7 @@ namespace communication
                 send.Add(cs);
                 send.Add(0x0D);
                 send.Add(0x0A);
-                this.Sendlen = send.Count + Convert.ToInt16(Data) - 1;
+                this.Sendlen = send.Count + Convert.ToInt16(Data, 16) - 1;
                 SendCode = codeID;
                 com.Write(send.ToArray(), 0, send.Count);
 
@@ -1104,6 +1104,19 @@ namespace communication
                 int rbufcode = 0;
                 delay_occur = false;
                 timer1.Enabled = false;
+                timer1.Interval = delaytime;
+                timer1.Elapsed += new System.Timers.ElapsedEventHandler(OnTimedEvent);
+                timer1.Enabled = true;//等待应答帧收齐或超时
+                while ((!delay_occur) && (com.BytesToRead < Sendlen))
+                {
+                    System.Threading.Thread.Sleep(1);
+                }
+                timer1.Enabled = false;
+                rbuf = new byte[com.BytesToRead];
+                if (rbuf.Length > 0)
+                {
+                    com.Read(rbuf, 0, rbuf.Length);
+                }
 
                 if (rbuf.Length < 8)
                 {
