@@ -33,6 +33,8 @@ namespace Example
             port.EndFarme();
             port.Close_port();
             Console.WriteLine("Open: " + port.PortStateIsOpen() + ", frames: " + frames);
+            Comport.Username = Environment.UserName;
+            Comport.WriteLog("Example " + args[0], hex == "0102030405060708090a" ? "Ok" : "Failed", "frames: " + frames); //写入工作目录的 hxdb.mdb
         }
     }
 }
