@@ -1,5 +1,4 @@
 using System;
-using System.Diagnostics;
 using System.IO;
 using communication;
 using Xunit;
@@ -24,17 +23,9 @@ namespace Tests
             Directory.Delete(dir, true);
         }
 
-        private static string Sqlite3(string sql)
+        private string Sqlite3(string sql)
         {
-            ProcessStartInfo start = new ProcessStartInfo("sqlite3", "hxdb.mdb \"" + sql + "\"");
-            start.UseShellExecute = false;
-            start.RedirectStandardOutput = true;
-            using (Process process = Process.Start(start))
-            {
-                string output = process.StandardOutput.ReadToEnd();
-                process.WaitForExit();
-                return output;
-            }
+            return Processes.Run("sqlite3", "hxdb.mdb \"" + sql + "\"", dir);
         }
 
         [Fact]
