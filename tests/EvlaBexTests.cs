@@ -12,16 +12,18 @@ namespace Tests
     {
         private string dir = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
         private string installDir;
+        private string installerDir;
         private string evlaBex = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "EvlaBex.exe");
 
         public EvlaBexTests()
         {
             installDir = Path.Combine(dir, "DMX512");
+            installerDir = installDir + @"\Installer"; //Mono 下代码的 Windows 路径：InstallDir 旁名为 “DMX512\Installer” 的目录
             Directory.CreateDirectory(installDir);
-            Directory.CreateDirectory(installDir + @"\Installer"); //Mono 下代码的 Windows 路径：InstallDir 旁名为 “DMX512\Installer” 的目录
+            Directory.CreateDirectory(installerDir);
             File.WriteAllText(Path.Combine(installDir, "DMX512.exe.config"), "old");
-            File.WriteAllText(Path.Combine(installDir + @"\Installer", "DMX512.exe.config"), "new");
-            File.WriteAllText(Path.Combine(installDir + @"\Installer", "lang.txt"), "zh-CN");
+            File.WriteAllText(Path.Combine(installerDir, "DMX512.exe.config"), "new");
+            File.WriteAllText(Path.Combine(installerDir, "lang.txt"), "zh-CN");
         }
 
         public void Dispose()
@@ -45,6 +47,12 @@ namespace Tests
             }
         }
 
+        //Mono 自带的 installutil 执行安装步骤（从程序集目录以相对名运行：以 / 开头的参数会被当作选项）
+        private static string InstallUtil()
+        {
+            return Processes.Run("mono", "/usr/lib/mono/4.5/installutil.exe EvlaBex.exe", AppDomain.CurrentDomain.BaseDirectory);
+        }
+
         [Fact]
         public void MainStartsTheUninstall()
         {
@@ -58,7 +66,7 @@ namespace Tests
         public void InstallCopiesTheInstallerFiles()
         {
             SetInstallDir(installDir);
-            Processes.Run("mono", "/usr/lib/mono/4.5/installutil.exe EvlaBex.exe", AppDomain.CurrentDomain.BaseDirectory);
+            InstallUtil();
             Assert.Equal("new", File.ReadAllText(Path.Combine(installDir, "DMX512.exe.config")));
             Assert.Equal("zh-CN", File.ReadAllText(Path.Combine(installDir, "lang.txt")));
         }
@@ -67,7 +75,7 @@ namespace Tests
         public void InstallWithoutInstallDirChangesNothing()
         {
             SetInstallDir(null);
-            Assert.DoesNotContain("xception", Processes.Run("mono", "/usr/lib/mono/4.5/installutil.exe EvlaBex.exe", AppDomain.CurrentDomain.BaseDirectory));
+            Assert.DoesNotContain("xception", InstallUtil());
             Assert.Equal("old", File.ReadAllText(Path.Combine(installDir, "DMX512.exe.config")));
             Assert.False(File.Exists(Path.Combine(installDir, "lang.txt")));
         }

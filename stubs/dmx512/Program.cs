@@ -78,18 +78,14 @@ namespace Dmx512Device
         static void Answer(List<byte> frame, bool chip)
         {
             int n = frame.Count;
-            byte cs = 0;
-            for (int i = 1; i < n - 3; i++)
-            {
-                cs += frame[i];
-            }
-            if (n < 7 || frame[n - 1] != 0x0A || cs != frame[n - 3])
+            if (n < 7 || frame[n - 1] != 0x0A || Sum(frame.GetRange(1, n - 4)) != frame[n - 3])
             {
                 Console.WriteLine("bad frame: no reply");
                 return;
             }
             byte code = frame[1];
             byte addr = frame[2];
+            bool header = true; //芯片的读应答不带帧头3A
             List<byte> reply = new List<byte>();
             reply.Add(0x3A);
             reply.Add((byte)(code + 1));
@@ -101,7 +97,6 @@ namespace Dmx512Device
                 {
                     reply.Add(0x01);
                     reply.Add(0xAA); //错误帧
-                    chip = false;
                 }
                 else
                 {
@@ -110,6 +105,7 @@ namespace Dmx512Device
                     {
                         reply.Add(memory[addr + i]);
                     }
+                    header = !chip;
                 }
             }
             else
@@ -122,16 +118,11 @@ namespace Dmx512Device
                     }
                 }
                 reply.AddRange(frame.GetRange(2, n - 5));
-                chip = false;
             }
-            cs = 0;
-            for (int i = 1; i < reply.Count; i++)
+            byte cs = Sum(reply.GetRange(1, reply.Count - 1));
+            if (!header)
             {
-                cs += reply[i];
-            }
-            if (chip)
-            {
-                reply.RemoveAt(0); //芯片的读应答不带帧头3A
+                reply.RemoveAt(0);
             }
             reply.Add(cs);
             reply.Add(0x0D);
@@ -139,6 +130,17 @@ namespace Dmx512Device
             Print("TX", reply);
             port.Write(reply.ToArray(), 0, reply.Count);
             port.Flush();
+        }
+
+        //校验和：字节和的低字节
+        static byte Sum(List<byte> bytes)
+        {
+            byte sum = 0;
+            foreach (byte b in bytes)
+            {
+                sum += b;
+            }
+            return sum;
         }
 
         static void Print(string what, List<byte> bytes)
