@@ -57,6 +57,15 @@ namespace Tests
         }
 
         [Fact]
+        public void TwoStopBitsAreSet()
+        {
+            port.Close_port();
+            port.Setcom(Environment.GetEnvironmentVariable("DMX512_PORT"), 1, 8, 2);
+            port.Open_port();
+            Assert.Contains(" cstopb", Processes.Run("stty", "-F " + Environment.GetEnvironmentVariable("DMX512_PORT") + " -a", "/"));
+        }
+
+        [Fact]
         public void EepromWriteThenRead()
         {
             Assert.Equal(0xA1, port.WriteDMX512EEPROM(0x40, new byte[] { 0xA1, 0x0D, 0x3A, 0x00 }, ref Errflag));

@@ -275,7 +275,7 @@ namespace communication
                         com.StopBits = StopBits.One;
                         break;
                     case 2:
-                        com.StopBits = StopBits.None;
+                        com.StopBits = StopBits.Two;
                         break;
                 }
             }
