@@ -1,7 +1,7 @@
 // Stand-in for the Jet OLE DB provider (System.Data.OleDb), which Mono does not implement: only the members
 // that Comport.WriteLog calls. Compiled into communication.dll where the build is not on Windows; it hands the
 // work on to SQLite through Mono.Data.Sqlite. The connection string's Data Source names the database file,
-// which must exist (make hxdb.mdb from 001_communication/hxdb.sql).
+// which must exist (make hxdb.mdb from communication/hxdb.sql).
 using System.Collections.Generic;
 using System.Data.Common;
 using Mono.Data.Sqlite;
