@@ -20,32 +20,7 @@ namespace communication
         public static string Username = null; //用户名
 
         //构造参数一次加1
-        private ChangedEventHandler FrameAdd; //某帧
-        public event ChangedEventHandler FrameCountAdd
-        {
-            add
-            {
-                ChangedEventHandler beforeHandler;
-                ChangedEventHandler assumedHandler = FrameAdd;
-                do
-                {
-                    beforeHandler = assumedHandler;
-                    ChangedEventHandler combinedHandler = (ChangedEventHandler)Delegate.Combine(beforeHandler, value);
-                    assumedHandler = System.Threading.Interlocked.CompareExchange<ChangedEventHandler>(ref FrameAdd, combinedHandler, beforeHandler);
-                } while (assumedHandler != beforeHandler);
-            }
-            remove
-            {
-                ChangedEventHandler beforeHandler;
-                ChangedEventHandler assumedHandler = FrameAdd;
-                do
-                {
-                    beforeHandler = assumedHandler;
-                    ChangedEventHandler combinedHandler = (ChangedEventHandler)Delegate.Remove(beforeHandler, value);
-                    assumedHandler = System.Threading.Interlocked.CompareExchange<ChangedEventHandler>(ref FrameAdd, combinedHandler, beforeHandler);
-                } while (assumedHandler != beforeHandler);
-            }
-        }
+        public event ChangedEventHandler FrameCountAdd; //某帧
         public Comport()
         {
 
@@ -125,9 +100,9 @@ namespace communication
                 }
                 flag = true;
                 //通信监视窗口的帧数自动加1
-                if(FrameAdd!=null)
+                if(FrameCountAdd!=null)
                 {
-                    FrameAdd();
+                    FrameCountAdd();
                 }
             }
             catch (Exception ex)
