@@ -42,16 +42,13 @@ namespace communication
         //把字节数组转换为字符串
         private string ByteToString(Byte[] abBytes)
         {
-            Encoding UTF8 = Encoding.Default;
-            return UTF8.GetString(abBytes);
+            return Encoding.Default.GetString(abBytes);
         }
 
         //把字符串转换为字节数组
         private byte[] StringToByte(string str)
         {
-            Encoding UTF8 = Encoding.Default;
-            Byte[] abBytes = UTF8.GetBytes(str);
-            return abBytes;
+            return Encoding.Default.GetBytes(str);
         }
 
 
@@ -107,7 +104,6 @@ namespace communication
             }
             catch (Exception ex)
             {
-                string content = ex.ToString();
                 flag = false;
             }
             #endregion
@@ -701,9 +697,9 @@ namespace communication
             rbuf.Add(0x3A);
             rbuf.Add(0x21);
             rbuf.Add(0x00);
-            rbuf.Add((byte)1);
-            rbuf.Add((byte)2);
-            rbuf.Add((byte)36);
+            rbuf.Add(1);
+            rbuf.Add(2);
+            rbuf.Add(36);
             rbuf.Add(0x0D);
             rbuf.Add(0x0A);
 
@@ -769,9 +765,9 @@ namespace communication
             rbuf.Add(0x3A);
             rbuf.Add(0xF0);
             rbuf.Add(0x00);
-            rbuf.Add((byte)1);
-            rbuf.Add((byte)2);
-            rbuf.Add((byte)243);
+            rbuf.Add(1);
+            rbuf.Add(2);
+            rbuf.Add(243);
             rbuf.Add(0x0D);
             rbuf.Add(0x0A);
             Send(rbuf.ToArray());
@@ -810,9 +806,9 @@ namespace communication
             rbuf.Add(0x3A);
             rbuf.Add(0xF0);
             rbuf.Add(0x00);
-            rbuf.Add((byte)1);
-            rbuf.Add((byte)1);
-            rbuf.Add((byte)242);
+            rbuf.Add(1);
+            rbuf.Add(1);
+            rbuf.Add(242);
             rbuf.Add(0x0D);
             rbuf.Add(0x0A);
 
@@ -848,9 +844,9 @@ namespace communication
             rbuf.Add(0x3A);
             rbuf.Add(0xF0);
             rbuf.Add(0x00);
-            rbuf.Add((byte)1);
-            rbuf.Add((byte)3);
-            rbuf.Add((byte)244);
+            rbuf.Add(1);
+            rbuf.Add(3);
+            rbuf.Add(244);
             rbuf.Add(0x0D);
             rbuf.Add(0x0A);
 
@@ -887,9 +883,9 @@ namespace communication
             rbuf.Add(0x3A);
             rbuf.Add(0xF0);
             rbuf.Add(0x00);
-            rbuf.Add((byte)1);
-            rbuf.Add((byte)0);
-            rbuf.Add((byte)241);
+            rbuf.Add(1);
+            rbuf.Add(0);
+            rbuf.Add(241);
             rbuf.Add(0x0D);
             rbuf.Add(0x0A);
 
@@ -997,7 +993,7 @@ namespace communication
             try
             {
                 ErrFlag = "";
-                com.BaudRate = Convert.ToInt32(Comport.BaudRate);
+                com.BaudRate = Comport.BaudRate;
                 if (!com.IsOpen)
                 {
                     try { com.Open(); }
@@ -1098,11 +1094,11 @@ namespace communication
                     ErrFlag = "Over time!";
                     return result;
                 }
-                if (Convert.ToInt16(rbuf[1]) != Convert.ToInt16(codeID) + 0x01)
+                if (rbuf[1] != codeID + 0x01)
                 {
                     ErrFlag = "Respone error" + GetHexString(rbuf).Substring(0, 6);
                 }
-                rbufcode = Convert.ToInt16(rbuf[3]);
+                rbufcode = rbuf[3];
                 byte[] offset = this.GetIntegerBytes(Offset, 1);
                 if (rbuf[2] != offset[0])
                 {
@@ -1144,7 +1140,7 @@ namespace communication
             byte sum = 0;
             for (int i = 0; i < bytes.Length; i++)
             {
-                sum += (byte)bytes[i];
+                sum += bytes[i];
             }
 
             return sum;
@@ -1236,11 +1232,11 @@ namespace communication
                     int temp16 = 0;
                     if ((oneChar >= 'A') && (oneChar <= 'F'))
                     {
-                        temp16 = (int)oneChar - (int)'A' + 10;
+                        temp16 = oneChar - 'A' + 10;
                     }
                     else if ((oneChar >= '0') && (oneChar <= '9'))
                     {
-                        temp16 = (int)oneChar - (int)'0';
+                        temp16 = oneChar - '0';
                     }
                     else
                     {
@@ -1341,7 +1337,6 @@ namespace communication
             }
             catch (Exception ex)
             {
-                string a = ex.ToString();
             }
             finally
             {
