@@ -404,22 +404,22 @@ namespace communication
            //收取返回指令
             delay_occur = false;
             timer1.Enabled = false;
-            byte[]  rbuf2 = null;
+            byte[] rbuf = null;
 
             if (!delay_occur)
             {
-                rbuf2 = Receive(5000, ref Errflag);
+                rbuf = Receive(5000, ref Errflag);
                 try
                 {
-                    if (rbuf2 == null)
+                    if (rbuf == null)
                         Errflag = "ERR";
                     else
                     {
-                        if (rbuf2.Length == 4 && rbuf2[3] == 0xaa && rbuf2[2] == 1)
+                        if (rbuf.Length == 4 && rbuf[3] == 0xaa && rbuf[2] == 1)
                         {
                             Errflag = "ERR"; //错误指令
                         }
-                        else if (rbuf2.Length != datalen)
+                        else if (rbuf.Length != datalen)
                         {
                             Errflag = "ERR";
                         }
@@ -431,7 +431,7 @@ namespace communication
                 }
                 if (Errflag == "Ok")
                 {
-                    return rbuf2;
+                    return rbuf;
                 }
                 else
                 {
@@ -644,7 +644,7 @@ namespace communication
             }
             //波特率不正确，尝试关闭再打开串口
             List<byte> send = new List<byte>();
-            List<byte> rbuf = new List<byte>();
+            List<byte> frame = new List<byte>();
             com.BaudRate = 57600;
             send.Add(0x00);
             Send(send.ToArray());
@@ -657,15 +657,15 @@ namespace communication
                 catch (Exception ex) { }
             }
             //发送通讯指令
-            rbuf.Add(0x3A);
-            rbuf.Add(0x99);
-            rbuf.Add(0x0C);
-            rbuf.Add(0x01);
-            rbuf.Add(0x04);
-            rbuf.Add(0xAA);
-            rbuf.Add(0x0D);
-            rbuf.Add(0x0A);
-            Send(rbuf.ToArray());
+            frame.Add(0x3A);
+            frame.Add(0x99);
+            frame.Add(0x0C);
+            frame.Add(0x01);
+            frame.Add(0x04);
+            frame.Add(0xAA);
+            frame.Add(0x0D);
+            frame.Add(0x0A);
+            Send(frame.ToArray());
             System.Threading.Thread.Sleep(50);
 
             delay_occur = false;
@@ -692,18 +692,18 @@ namespace communication
                 }
             }
 
-            List<byte> rbuf = new List<byte>();
+            List<byte> send = new List<byte>();
             com.BaudRate = Comport.BaudRate;
-            rbuf.Add(0x3A);
-            rbuf.Add(0x21);
-            rbuf.Add(0x00);
-            rbuf.Add(1);
-            rbuf.Add(2);
-            rbuf.Add(36);
-            rbuf.Add(0x0D);
-            rbuf.Add(0x0A);
+            send.Add(0x3A);
+            send.Add(0x21);
+            send.Add(0x00);
+            send.Add(1);
+            send.Add(2);
+            send.Add(36);
+            send.Add(0x0D);
+            send.Add(0x0A);
 
-            Send(rbuf.ToArray());
+            Send(send.ToArray());
             System.Threading.Thread.Sleep(50);
             if (com.IsOpen)
             {
@@ -759,18 +759,18 @@ namespace communication
                 }
             }
 
-            List<byte> rbuf = new List<byte>();
+            List<byte> send = new List<byte>();
             com.BaudRate = Comport.BaudRate;
 
-            rbuf.Add(0x3A);
-            rbuf.Add(0xF0);
-            rbuf.Add(0x00);
-            rbuf.Add(1);
-            rbuf.Add(2);
-            rbuf.Add(243);
-            rbuf.Add(0x0D);
-            rbuf.Add(0x0A);
-            Send(rbuf.ToArray());
+            send.Add(0x3A);
+            send.Add(0xF0);
+            send.Add(0x00);
+            send.Add(1);
+            send.Add(2);
+            send.Add(243);
+            send.Add(0x0D);
+            send.Add(0x0A);
+            Send(send.ToArray());
             System.Threading.Thread.Sleep(50);
             if (com.IsOpen)
             {
@@ -800,19 +800,19 @@ namespace communication
                 }
             }
 
-            List<byte> rbuf = new List<byte>();
+            List<byte> send = new List<byte>();
             com.BaudRate = Comport.BaudRate;
 
-            rbuf.Add(0x3A);
-            rbuf.Add(0xF0);
-            rbuf.Add(0x00);
-            rbuf.Add(1);
-            rbuf.Add(1);
-            rbuf.Add(242);
-            rbuf.Add(0x0D);
-            rbuf.Add(0x0A);
+            send.Add(0x3A);
+            send.Add(0xF0);
+            send.Add(0x00);
+            send.Add(1);
+            send.Add(1);
+            send.Add(242);
+            send.Add(0x0D);
+            send.Add(0x0A);
 
-            Send(rbuf.ToArray());
+            Send(send.ToArray());
             System.Threading.Thread.Sleep(50);
             if (com.IsOpen)
             {
@@ -838,19 +838,19 @@ namespace communication
                 }
             }
 
-            List<byte> rbuf = new List<byte>();
+            List<byte> send = new List<byte>();
             com.BaudRate = Comport.BaudRate;
 
-            rbuf.Add(0x3A);
-            rbuf.Add(0xF0);
-            rbuf.Add(0x00);
-            rbuf.Add(1);
-            rbuf.Add(3);
-            rbuf.Add(244);
-            rbuf.Add(0x0D);
-            rbuf.Add(0x0A);
+            send.Add(0x3A);
+            send.Add(0xF0);
+            send.Add(0x00);
+            send.Add(1);
+            send.Add(3);
+            send.Add(244);
+            send.Add(0x0D);
+            send.Add(0x0A);
 
-            Send(rbuf.ToArray());
+            Send(send.ToArray());
             System.Threading.Thread.Sleep(50);
             if (com.IsOpen)
             {
@@ -877,19 +877,19 @@ namespace communication
                 }
             }
 
-            List<byte> rbuf = new List<byte>();
+            List<byte> send = new List<byte>();
             com.BaudRate = Comport.BaudRate;
 
-            rbuf.Add(0x3A);
-            rbuf.Add(0xF0);
-            rbuf.Add(0x00);
-            rbuf.Add(1);
-            rbuf.Add(0);
-            rbuf.Add(241);
-            rbuf.Add(0x0D);
-            rbuf.Add(0x0A);
+            send.Add(0x3A);
+            send.Add(0xF0);
+            send.Add(0x00);
+            send.Add(1);
+            send.Add(0);
+            send.Add(241);
+            send.Add(0x0D);
+            send.Add(0x0A);
 
-            Send(rbuf.ToArray());
+            Send(send.ToArray());
             System.Threading.Thread.Sleep(50);
             if (com.IsOpen)
             {
