@@ -37,14 +37,14 @@ namespace EvlaBex
         }
         static void GetRegeditPath()
         {
-            string[] aa = { "SOFTWARE", "Calvarix","DMX512","InstallDir" };
+            string[] names = { "SOFTWARE", "Calvarix","DMX512","InstallDir" };
 
-            if (!IsRegeditExit(aa))
+            if (!IsRegeditExit(names))
             { }
             else
             {
      
-                DMX512Path = GetRegistData(aa);
+                DMX512Path = GetRegistData(names);
             }
         }
         private static string DMX512Path = "";
@@ -52,10 +52,10 @@ namespace EvlaBex
         {
             try
             {
-                string[] fileAarry = Directory.GetFiles(DMX512Path + @"\Installer");
-                for (int i = 0; i < fileAarry.Length; i++)
+                string[] fileArray = Directory.GetFiles(DMX512Path + @"\Installer");
+                for (int i = 0; i < fileArray.Length; i++)
                 {
-                    string fileName = fileAarry[i].Replace(DMX512Path + @"\Installer", "");
+                    string fileName = fileArray[i].Replace(DMX512Path + @"\Installer", "");
                     if (File.Exists(DMX512Path + fileName))
                     {
                         File.Delete(DMX512Path + fileName);
@@ -110,17 +110,17 @@ namespace EvlaBex
             bool isExit = false;
             try
             {
-                RegistryKey environmentKey = Registry.CurrentUser;
+                RegistryKey currentUserKey = Registry.CurrentUser;
 
-                RegistryKey el = environmentKey.OpenSubKey(names[0], true);
-                RegistryKey el1 = el.OpenSubKey(names[1], true);
+                RegistryKey softwareKey = currentUserKey.OpenSubKey(names[0], true);
+                RegistryKey companyKey = softwareKey.OpenSubKey(names[1], true);
 
-                RegistryKey el2 = el1.OpenSubKey(names[2], true);
+                RegistryKey productKey = companyKey.OpenSubKey(names[2], true);
 
-                string[] sss = el2.GetValueNames();
-                foreach (string s in sss)
+                string[] valueNames = productKey.GetValueNames();
+                foreach (string valueName in valueNames)
                 {
-                    if (s == names[3])
+                    if (valueName == names[3])
                     {
                         isExit = true;
                         return isExit;
@@ -132,15 +132,14 @@ namespace EvlaBex
             return isExit;
         }
         public static string GetRegistData(string[] names)
-        { string registData;
-            RegistryKey environmentKey = Registry.CurrentUser;
+        {
+            RegistryKey currentUserKey = Registry.CurrentUser;
 
-            RegistryKey el = environmentKey.OpenSubKey(names[0], true);
-            RegistryKey el1 = el.OpenSubKey(names[1], true);
+            RegistryKey softwareKey = currentUserKey.OpenSubKey(names[0], true);
+            RegistryKey companyKey = softwareKey.OpenSubKey(names[1], true);
 
-            RegistryKey el2 = el1.OpenSubKey(names[2], true);
-            registData= el2.GetValue(names[3]).ToString();
-            return registData;
+            RegistryKey productKey = companyKey.OpenSubKey(names[2], true);
+            return productKey.GetValue(names[3]).ToString();
         }
         public override void Rollback(IDictionary savedState)
         {
